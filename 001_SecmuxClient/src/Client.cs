@@ -141,8 +141,9 @@ namespace SecmuxClient
             sslStream.WriteTimeout = 2000;
             sendMessage(sslStream, "HELLO");
             try {
-                // Only the arrival of a reply counts; its content is never checked.
-                ReadMessage(sslStream);
+                // Any reply admits the client; an empty one means the server closed the channel.
+                if (ReadMessage(sslStream) == "")
+                    throw new IOException("The server closed the channel.");
             } catch(IOException) {
                 Console.WriteLine("Client authentification failed.");
                 client.Close();
