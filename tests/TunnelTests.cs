@@ -229,7 +229,7 @@ public class TunnelTests : IDisposable
         var deadline = DateTime.Now.AddSeconds(20);
         while (!done())
         {
-            Assert.True(DateTime.Now < deadline, failure());
+            if (DateTime.Now >= deadline) Assert.Fail(failure());
             Thread.Sleep(100);
         }
     }
