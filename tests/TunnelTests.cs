@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -19,6 +20,7 @@ public class TunnelTests : IDisposable
     readonly string dir = Directory.CreateTempSubdirectory("secmux").FullName;
     readonly List<Process> processes = new();
     readonly TcpListener echo = new(IPAddress.Loopback, 0);
+    readonly List<Task> serviceConnections = new();
     string? refreshTime;
 
     public TunnelTests()
@@ -32,7 +34,7 @@ public class TunnelTests : IDisposable
             while (true)
             {
                 var stream = (await echo.AcceptTcpClientAsync()).GetStream();
-                _ = stream.CopyToAsync(stream);
+                lock (serviceConnections) serviceConnections.Add(stream.CopyToAsync(stream));
             }
         });
     }
@@ -84,6 +86,7 @@ public class TunnelTests : IDisposable
         var users = Register("example", "users", "client", $"bind_port: {Port(echo)}");
         File.WriteAllText(Path.Combine(users, "unreadable.crt"), "not a certificate");
         Register("example", "archive", "other", $"bind_port: {Port(echo)}");
+        Directory.CreateDirectory(Path.Combine(dir, "client_certificates", "noclients", "authorization"));
         int serverPort = FreePort(), outPort = FreePort();
         var server = Server(serverPort);
         var client = Client(serverPort, "localhost", "client", outPort, Password, "-v");
@@ -91,7 +94,16 @@ public class TunnelTests : IDisposable
         Assert.Contains("CN=client", client.Output);
         Assert.Contains("Skipping client certificate", server.Output);
 
-        Assert.Equal("first", Exchange(outPort, "first"));
+        // A quiet local client keeps its connection; one that leaves before its reply costs the
+        // next one nothing.
+        using (var quiet = new TcpClient("127.0.0.1", outPort))
+        {
+            Thread.Sleep(6000);
+            Assert.Equal("first", Exchange(quiet.GetStream(), "first"));
+        }
+        using (var gone = new TcpClient("127.0.0.1", outPort))
+            gone.GetStream().Write("gone"u8);
+        client.WaitFor("Waiting for write to stream...(4)");
         Assert.Equal("second!", Exchange(outPort, "second!"));
 
         client.Process.Kill(true);
@@ -100,7 +112,7 @@ public class TunnelTests : IDisposable
         {
             var file = Path.Combine(authorization, log);
             Until(() => File.Exists(file), () => log + " not written:\n" + server.Output);
-            Assert.Matches(new Regex(@"^\d{4}-\d\d-\d\d \d\d:\d\d:00, 12B$", RegexOptions.Multiline), File.ReadAllText(file));
+            Assert.Matches(new Regex(@"^\d{4}-\d\d-\d\d \d\d:\d\d:00, 16B$", RegexOptions.Multiline), File.ReadAllText(file));
         }
     }
 
@@ -138,7 +150,7 @@ public class TunnelTests : IDisposable
         var client = Client(serverPort, "localhost", "client", outPort, Password);
         client.WaitFor("Waiting for a connection");
         using var local = new TcpClient("127.0.0.1", outPort);
-        Assert.Equal("before", Exchange(local, "before"));
+        Assert.Equal("before", Exchange(local.GetStream(), "before"));
 
         var archive = Directory.CreateDirectory(Path.Combine(users, "..", "archive")).FullName;
         File.Move(Path.Combine(users, "client.crt"), Path.Combine(archive, "client.crt"));
@@ -148,6 +160,34 @@ public class TunnelTests : IDisposable
         Assert.Equal(0, client.Finish());
         Assert.Contains("Client closed.", client.Output);
         Assert.Contains("Sent <STOP> symbol.", server.Output);
+    }
+
+    [Fact]
+    public void EndOfEitherSide_EndsTheOther()
+    {
+        Register("example", "users", "client", $"bind_port: {Port(echo)}");
+        int serverPort = FreePort(), outPort = FreePort();
+        var server = Server(serverPort);
+        // A client whose connection resets frees its service connection.
+        using (var reset = new TcpClient("127.0.0.1", serverPort))
+        {
+            var tls = new SslStream(reset.GetStream(), false, (_, _, _, _) => true);
+            tls.AuthenticateAsClient("localhost",
+                new X509CertificateCollection { X509CertificateLoader.LoadPkcs12FromFile(Path.Combine(dir, "client.pfx"), Password) }, false);
+            Assert.Equal("HELLO\r\n", Exchange(tls, "HELLO\r\n"));
+            Assert.Equal("data", Exchange(tls, "data"));
+            reset.Client.Close(0);
+        }
+        Until(() => { lock (serviceConnections) return serviceConnections.All(relay => relay.IsCompleted); },
+            () => "service connection still open:\n" + server.Output);
+
+        // A server that ends ends the client.
+        var client = Client(serverPort, "localhost", "client", outPort, Password);
+        client.WaitFor("Waiting for a connection");
+        Assert.Equal("first", Exchange(outPort, "first"));
+        server.Process.Kill(true);
+        Assert.Equal(0, client.Finish());
+        Assert.Contains("Client closed.", client.Output);
     }
 
     Run Server(int port)
@@ -200,12 +240,11 @@ public class TunnelTests : IDisposable
     static string Exchange(int port, string text)
     {
         using var local = new TcpClient("127.0.0.1", port);
-        return Exchange(local, text);
+        return Exchange(local.GetStream(), text);
     }
 
-    static string Exchange(TcpClient local, string text)
+    static string Exchange(Stream stream, string text)
     {
-        var stream = local.GetStream();
         stream.ReadTimeout = 10000;
         stream.Write(Encoding.UTF8.GetBytes(text));
         var buffer = new byte[text.Length];

@@ -179,9 +179,9 @@ namespace SecmuxClient
                     // The TLS read must block with no limit while waiting for server data, so the
                     // 2000 ms handshake limit is removed.
                     sslStream.ReadTimeout = -1;
-                    // A local read that waits more than 5000 ms throws, which ends that direction
-                    // of the relay.
-                    stream.ReadTimeout = 5000;
+                    // A local read waits with no limit, so a quiet local client keeps its
+                    // connection.
+                    stream.ReadTimeout = Timeout.Infinite;
 
                     try
                     {
@@ -200,8 +200,7 @@ namespace SecmuxClient
                         {
                             // Loop to receive all the data sent by the server.
                             Console.WriteLine("Waiting for read from ssl...");
-                            // A return of 0 means the server closed the channel and ends this loop
-                            // once the empty write is done.
+                            // A return of 0 means the server closed the channel and ends the client.
                             i = sslStream.Read(buffer, 0, buffer.Length);
 
                             // Translate data bytes to a UTF8 string.
@@ -217,8 +216,17 @@ namespace SecmuxClient
                             }
 
                             Console.WriteLine("Waiting for write to stream...({0})", i);
-                            stream.Write(buffer, 0, i);
+                            try
+                            {
+                                stream.Write(buffer, 0, i);
+                            }
+                            catch (Exception)
+                            {
+                                // The local client has left; f accepts the next one, which gets
+                                // the data that follows.
+                            }
                         } while (i != 0);
+                        return;
                     }
                     catch (IOException e)
                     {
@@ -332,8 +340,8 @@ namespace SecmuxClient
                 //wait for new connection to client
                 try
                 {
-                    // This accept runs alongside the one in startServer on the same listener, so
-                    // either thread can take the next connection.
+                    // Later local connections are accepted here, while startServer goes on
+                    // relaying server data to the stream field.
                     TcpClient client = server.AcceptTcpClient();
                     stream = client.GetStream();
                 } catch (Exception)

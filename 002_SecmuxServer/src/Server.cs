@@ -160,6 +160,7 @@ public class Server
         string? remoteCertName;
         int lastValidation = 0;
         ActivityLogger inActivityLogger = null, outActivityLogger = null;
+        Stream? stream = null;
 
         try
         {
@@ -199,7 +200,7 @@ public class Server
             {
                 // Read a message from the client.
                 TcpClient moduleClient = new TcpClient(modules_hostname, targetPort);
-                Stream stream = moduleClient.GetStream();
+                stream = moduleClient.GetStream();
                 // No read timeout, so a silent client keeps its thread and service connection open
                 // indefinitely.
                 sslStream.ReadTimeout = -1;
@@ -277,8 +278,9 @@ public class Server
         {
             // The client stream will be closed with the sslStream
             // because we specified this behavior when creating
-            // the sslStream.
+            // the sslStream. Closing the service stream ends forwardToClient.
             Console.WriteLine("Closing thread...");
+            stream?.Close();
             if (inActivityLogger != null)
             {
                 inActivityLogger.writeFile();

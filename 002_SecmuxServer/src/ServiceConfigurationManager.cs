@@ -27,6 +27,11 @@ public class ServiceConfigurationManager
         foreach (var serviceDir in serviceDirs)
         {
             var authentificationDir = serviceDir + "/authentification/";
+            // A service folder without authentification/ admits no client and is skipped.
+            if (!Directory.Exists(authentificationDir))
+            {
+                continue;
+            }
             string[] rolesDirs = Directory.GetDirectories(authentificationDir);
             foreach (var rolesDir in rolesDirs)
             {   
