@@ -157,7 +157,7 @@ namespace SecmuxClient
         Stream stream;
         /// <summary>
         /// Accepts local connections in turn. This thread copies server to local, and the thread
-        /// started in f copies local to server.
+        /// started in forwardToServer copies local to server.
         /// </summary>
         private void startServer(string localIP, int outPort, SslStream sslStream) {
             //command receiving server
@@ -187,7 +187,7 @@ namespace SecmuxClient
                     {
                         // The reader thread uses the stream field, not the stream packed in
                         // thread_params, so it follows each later reassignment of that field.
-                        Thread listener = new Thread(this.f);
+                        Thread listener = new Thread(this.forwardToServer);
                         Streams thread_params = new Streams(sslStream, stream);
                         listener.Start(thread_params);
 
@@ -222,8 +222,8 @@ namespace SecmuxClient
                             }
                             catch (Exception)
                             {
-                                // The local client has left; f accepts the next one, which gets
-                                // the data that follows.
+                                // The local client has left; forwardToServer accepts the next one,
+                                // which gets the data that follows.
                             }
                         } while (i != 0);
                         return;
@@ -306,7 +306,7 @@ namespace SecmuxClient
         /// Copies local to server until a read returns 0 or throws, then accepts the next local
         /// client itself and carries on.
         /// </summary>
-        public void f(object o)
+        public void forwardToServer(object o)
         { 
             Streams thread_parameters = (Streams)o;
             int i = 0;
