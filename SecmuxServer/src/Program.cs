@@ -58,10 +58,10 @@ internal class secmuxServer
             }
         }
 
-        Server ss = new Server();
+        Server server = new Server();
         // Blocks forever accepting clients; returns early only when the server certificate cannot
         // be loaded.
-        ss.RunServer(certificate, certPassword, port, modules_hostname, activityInterval);
+        server.RunServer(certificate, certPassword, port, modules_hostname, activityInterval);
         return 0;
     }
 }
