@@ -168,8 +168,6 @@ namespace SecmuxClient
                 // Start listening for client requests.
                 server.Start();
 
-                Byte[] bytes = new Byte[256];
-
 				while(true) {
                     Console.Write("Waiting for a connection... ");
                     TcpClient client = server.AcceptTcpClient();

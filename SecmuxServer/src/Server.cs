@@ -157,7 +157,6 @@ public class Server
         TcpClient client = (TcpClient)obj;
         SslStream sslStream = new SslStream(client.GetStream(), false, new RemoteCertificateValidationCallback(ValidateClientCertificate), null);
 
-        string? remoteCertName;
         int lastValidation = 0;
         ActivityLogger inActivityLogger = null, outActivityLogger = null;
         Stream? stream = null;
@@ -165,7 +164,6 @@ public class Server
         try
         {
             sslStream.AuthenticateAsServer(serverCertificate, clientCertificateRequired: true, checkCertificateRevocation: false);
-            remoteCertName = sslStream.RemoteCertificate.GetName();
             DisplaySecurityLevel(sslStream);
             DisplaySecurityServices(sslStream);
             DisplayCertificateInformation(sslStream);
