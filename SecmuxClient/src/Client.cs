@@ -176,7 +176,7 @@ namespace SecmuxClient
                     stream = client.GetStream();
                     // The TLS read must block with no limit while waiting for server data, so the
                     // 2000 ms handshake limit is removed.
-                    sslStream.ReadTimeout = -1;
+                    sslStream.ReadTimeout = Timeout.Infinite;
                     // A local read waits with no limit, so a quiet local client keeps its
                     // connection.
                     stream.ReadTimeout = Timeout.Infinite;

@@ -201,7 +201,7 @@ public class Server
                 stream = moduleClient.GetStream();
                 // No read timeout, so a silent client keeps its thread and service connection open
                 // indefinitely.
-                sslStream.ReadTimeout = -1;
+                sslStream.ReadTimeout = Timeout.Infinite;
 
                 Thread t = new Thread(forwardToClient);
                 Streams sslAndStream = new Streams(sslStream, stream, outActivityLogger);
